@@ -21,7 +21,7 @@ namespace ReadFeliCa
 
         private struct SystemCodes
         {
-            public int SystemCode;
+            public System.IntPtr SystemCode;
             public byte TimeSlot;
         }
 
@@ -30,8 +30,8 @@ namespace ReadFeliCa
 
         private struct CardInformation
         {
-            public int Idm;
-            public int Pmm;
+            public System.IntPtr Idm;
+            public System.IntPtr Pmm;
         }
 
         private int Rreader_Open()
@@ -119,14 +119,12 @@ namespace ReadFeliCa
             SystemCode[0] = 0xff;
             SystemCode[1] = 0xff;
 
-            // Native code receives the pinned array's address as a 32-bit int, so this assumes a
-            // 32-bit process; a 64-bit address would be truncated.
-            PollingParameter.SystemCode = Pin_SystemCode.AddrOfPinnedObject().ToInt32();
+            PollingParameter.SystemCode = Pin_SystemCode.AddrOfPinnedObject();
             PollingParameter.TimeSlot = 0;
 
             //返答用パラメータ
-            RetInformation.Idm = Pin_CardIdm.AddrOfPinnedObject().ToInt32();
-            RetInformation.Pmm = Pin_CardPmm.AddrOfPinnedObject().ToInt32();
+            RetInformation.Idm = Pin_CardIdm.AddrOfPinnedObject();
+            RetInformation.Pmm = Pin_CardPmm.AddrOfPinnedObject();
 
             //カード情報読み取り
             ret = polling_and_get_card_information(ref PollingParameter, ref Num, ref RetInformation);
