@@ -34,7 +34,7 @@ namespace ReadFeliCa
             public System.IntPtr Pmm;
         }
 
-        private int Rreader_Open()
+        private int Reader_Open()
         {
             int functionReturnValue;
             if (initialize_library() == 0) {
@@ -50,7 +50,7 @@ namespace ReadFeliCa
             return functionReturnValue;
         }
 
-        private int Rreader_Close()
+        private int Reader_Close()
         {
             int functionReturnValue;
             // If closing the reader fails, the library is still disposed, but only -9003 is
@@ -100,7 +100,7 @@ namespace ReadFeliCa
             System.Runtime.InteropServices.GCHandle Pin_CardPmm = System.Runtime.InteropServices.GCHandle.Alloc(CardPmm, System.Runtime.InteropServices.GCHandleType.Pinned);
 
             //ライブラリオープン
-            int ret = Rreader_Open();
+            int ret = Reader_Open();
             // On open failure the pinned handles must still be freed before returning, or the
             // three arrays stay pinned.
             if (ret < 0) {
@@ -144,7 +144,7 @@ namespace ReadFeliCa
 
             // The reader is closed whether or not a card was found, and a close failure replaces
             // the IDm with its error code.
-            ret = Rreader_Close();
+            ret = Reader_Close();
             if (ret == 0) {
                 //idmを文字列化して返す
                 functionReturnValue = idm;
