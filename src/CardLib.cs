@@ -26,7 +26,7 @@ namespace ReadFeliCa
         }
 
         [System.Runtime.InteropServices.DllImport("felica_for_vb.dll", CharSet = System.Runtime.InteropServices.CharSet.Ansi, ExactSpelling = true, SetLastError = true)]
-        private static extern byte polling_and_get_card_information(ref SystemCodes polling, ref byte numberOfCards, ref CardInformation xardInformation);
+        private static extern byte polling_and_get_card_information(ref SystemCodes polling, ref byte numberOfCards, ref CardInformation cardInformation);
 
         private struct CardInformation
         {
